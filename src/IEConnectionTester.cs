@@ -248,9 +248,8 @@ namespace CnxTester
         {
             _connected = true;
             _connectTime = DateTime.Now;
-            // Releases WaitForConnection before _hwnd is assigned.
-            _waitEvent.Set();
             _hwnd = e.Hwnd;
+            _waitEvent.Set();
         }
 
         private void LaunchIE()
