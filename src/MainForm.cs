@@ -165,7 +165,8 @@ namespace CnxTester
 
         void MainForm_Load(object sender, EventArgs e)
         {
-
+            // Lays the controls out again once autoscaling has moved them.
+            MainForm_Resize(sender, e);
         }
 
         /// <summary>
