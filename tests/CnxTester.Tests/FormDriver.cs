@@ -72,24 +72,19 @@ namespace CnxTester.Tests
         }
 
         /// <summary>
-        /// Runs the IE analysis on a new window and returns its log.
+        /// Clicks Start on a new window, pumps until Start is enabled again and returns the log.
         /// </summary>
         public static string Analyse()
         {
             string log = null;
-            OnForm(form => log = Run(form));
+            OnForm(form =>
+            {
+                Button start = Find<Button>(form, "btnStart");
+                start.PerformClick();
+                PumpUntil(() => start.Enabled);
+                log = Find<TextBox>(form, "tbLog").Text;
+            });
             return log;
-        }
-
-        /// <summary>
-        /// Clicks Start and pumps until Start is enabled again; returns the log.
-        /// </summary>
-        public static string Run(MainForm form)
-        {
-            Button start = Find<Button>(form, "btnStart");
-            start.PerformClick();
-            PumpUntil(() => start.Enabled);
-            return Find<TextBox>(form, "tbLog").Text;
         }
 
         public static T Find<T>(Control parent, string name) where T : Control
