@@ -59,15 +59,21 @@ namespace CnxTester
             // create new appdomain and try connection to self
             // uses GAC'ed DLL (which is in analysis mode)
             AppDomain newDomain = AppDomain.CreateDomain("GACChecker");
-            newDomain.DoCallBack(TryIEConnectionToSelf);
-            // Unboxing throws if the callback never set "Proceed", but its finally block always
-            // sets it.
-            _proceed = (bool)newDomain.GetData("Proceed");
-            AppDomain.Unload(newDomain);
+            try
+            {
+                newDomain.DoCallBack(TryIEConnectionToSelf);
+                // Unboxing throws if the callback never set "Proceed", but its finally block always
+                // sets it.
+                _proceed = (bool)newDomain.GetData("Proceed");
+            }
+            finally
+            {
+                AppDomain.Unload(newDomain);
 
-            // Runs even when the analysis attempt failed, so the production DLL goes back into the
-            // GAC before any early return.
-            RestoreProductionWebAiiDll();
+                // Runs even when the analysis attempt failed or threw, so the production DLL goes
+                // back into the GAC before any early return.
+                RestoreProductionWebAiiDll();
+            }
             if (!_proceed) return;
 
             CheckNormalConnection();
