@@ -322,11 +322,13 @@ namespace CnxTester
         }
 
         /// <summary>
-        /// Runs on completion, including after an exception in DoWork. e.Error is not checked, so
-        /// such a failure is logged as a normal "Analysis done".
+        /// Runs on completion, including after an exception in DoWork, whose message is logged
+        /// before "Analysis done".
         /// </summary>
         void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (null != e.Error)
+                Log("Error during analysis: " + e.Error.Message);
             Log("Analysis done");
             btnStart.Enabled = true;
             btnSaveLog.Enabled = true;
