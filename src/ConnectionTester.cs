@@ -98,6 +98,7 @@ namespace CnxTester
             }
 
             String installPath = (String)webaii.GetValue("InstallPath");
+            webaii.Close();
             if (null == installPath)
             {
                 _proceed = false;
@@ -212,7 +213,9 @@ namespace CnxTester
                     net35Installed = true;
                 }
                 _worker.ReportProgress(0, new ProgressData(".NET framework " + href + " SP " + servicePack + " installed"));
+                version.Close();
             }
+            netsetup.Close();
             if (!net35Installed)
             {
                 _proceed = false;
@@ -276,6 +279,7 @@ namespace CnxTester
                     handler.SetValue(name, value);
                 }
             }
+            handler.Close();
             return modified;
         }
 
@@ -306,6 +310,7 @@ namespace CnxTester
                     handler.SetValue(name, value);
                 }
             }
+            handler.Close();
             return modified;
         }
 

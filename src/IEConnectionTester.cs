@@ -154,6 +154,7 @@ namespace CnxTester
                 RegistryKey theKey = Registry.CurrentUser.OpenSubKey("software\\microsoft\\windows\\currentversion\\ext\\settings\\{5B23D628-97DA-4D5A-8FA5-F73806727587}");
                 if (theKey != null)
                 {
+                    theKey.Close();
                     _worker.ReportProgress(0, new ProgressData("WebAii 1.1 Test Execution Extension is disabled. Enabling the extension."));
                     Registry.CurrentUser.DeleteSubKeyTree("software\\microsoft\\windows\\currentversion\\ext\\settings\\{5B23D628-97DA-4D5A-8FA5-F73806727587}");
                 }
@@ -404,12 +405,14 @@ namespace CnxTester
             try
             {
                 // should work on both 32 and 64 bit systems...
-                RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer");
-                string uiVersion = softwareKey.GetValue("Version").ToString();
-                // Only the major part before the first dot is compared, so "8.0.6001" counts as
-                // version 8.
-                if (int.Parse(uiVersion.Split('.')[0]) == 8)
-                    return true;
+                using (RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer"))
+                {
+                    string uiVersion = softwareKey.GetValue("Version").ToString();
+                    // Only the major part before the first dot is compared, so "8.0.6001" counts as
+                    // version 8.
+                    if (int.Parse(uiVersion.Split('.')[0]) == 8)
+                        return true;
+                }
             }
             catch
             {
