@@ -148,10 +148,9 @@ namespace CnxTester
                 _worker.ReportProgress(0, new ProgressData("ArtOfTest.WebAii.dll missing in GAC. Please reinstall WebAii 1.1"));
             }
 
-            Assembly webAiiAssembly;
             try
             {
-                webAiiAssembly = Assembly.ReflectionOnlyLoad("ArtOfTest.WebAii, Version=1.1.900.0, Culture=neutral, PublicKeyToken=4fd5f65be123776c, processorArchitecture=MSIL");
+                Assembly.ReflectionOnlyLoad("ArtOfTest.WebAii, Version=1.1.900.0, Culture=neutral, PublicKeyToken=4fd5f65be123776c, processorArchitecture=MSIL");
             }
             catch (Exception e)
             {
@@ -159,8 +158,7 @@ namespace CnxTester
                 _worker.ReportProgress(0, new ProgressData("Unable to load ArtOfTest.WebAii.dll from GAC. Please reinstall WebAii 1.1", e));
             }
 
-            AppDomain domain = AppDomain.CurrentDomain;
-            domain.SetData("Proceed", _proceed);
+            AppDomain.CurrentDomain.SetData("Proceed", _proceed);
         }
 
         protected void CheckOS()

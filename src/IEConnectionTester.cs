@@ -95,7 +95,7 @@ namespace CnxTester
             try
             {
                 // be sure issue with loading one dll doesn't wreck the other...
-                Assembly dummy = Assembly.ReflectionOnlyLoad("ArtOfTest.ShDocVw, Version=1.0.200.0, Culture=neutral, PublicKeyToken=2c87ddee179cbcea, processorArchitecture=MSIL");
+                Assembly.ReflectionOnlyLoad("ArtOfTest.ShDocVw, Version=1.0.200.0, Culture=neutral, PublicKeyToken=2c87ddee179cbcea, processorArchitecture=MSIL");
             }
             catch (Exception exp)
             {
@@ -116,7 +116,7 @@ namespace CnxTester
 
             try
             {
-                Assembly dummy1 = Assembly.ReflectionOnlyLoad("ArtOfTest.InternetExplorer, Version=1.1.900.0, Culture=neutral, PublicKeyToken=5339893a7cefe4d6, processorArchitecture=MSIL");
+                Assembly.ReflectionOnlyLoad("ArtOfTest.InternetExplorer, Version=1.1.900.0, Culture=neutral, PublicKeyToken=5339893a7cefe4d6, processorArchitecture=MSIL");
             }
             catch (Exception exp)
             {
@@ -194,8 +194,7 @@ namespace CnxTester
                 // Runs on both success and failure so the browser is closed and "Proceed" is
                 // always set before the domain is unloaded.
                 VerifyIENotRunning(false);
-                AppDomain CurrentDomain = AppDomain.CurrentDomain;
-                CurrentDomain.SetData("Proceed", _proceed); // signal IEConnectionTester to proceed to next step
+                AppDomain.CurrentDomain.SetData("Proceed", _proceed); // signal IEConnectionTester to proceed to next step
             }
         }
 
