@@ -337,7 +337,7 @@ namespace CnxTester
             if (!_browserProc.HasExited)
             {
                 // close...
-                SendMessage(_hwnd, WM_SYSCOMMAND, (IntPtr)SC_CLOSE, (IntPtr)0);
+                SendMessage(_hwnd, WM_SYSCOMMAND, (IntPtr)SC_CLOSE, IntPtr.Zero);
             }
         }
 

@@ -261,7 +261,7 @@ namespace CnxTester
                     tester.Start((BackgroundWorker)sender);
                     break;
 
-                case CnxTester.MainForm.Browser.FF:
+                case Browser.FF:
                     break;
 
                 default:
