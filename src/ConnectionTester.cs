@@ -203,14 +203,14 @@ namespace CnxTester
             foreach (String entry in versions)
             {
                 RegistryKey version = netsetup.OpenSubKey(entry);
-                String href = (String)version.GetValue("Version");
+                String versionNumber = (String)version.GetValue("Version");
                 servicePack = (Int32)version.GetValue("SP", 0);
                 // Only a version string starting with "3.5" counts as present.
-                if (href != null && href.StartsWith("3.5"))
+                if (versionNumber != null && versionNumber.StartsWith("3.5"))
                 {
                     net35Installed = true;
                 }
-                _worker.ReportProgress(0, new ProgressData(".NET framework " + href + " SP " + servicePack + " installed"));
+                _worker.ReportProgress(0, new ProgressData(".NET framework " + versionNumber + " SP " + servicePack + " installed"));
                 version.Close();
             }
             netsetup.Close();
@@ -257,7 +257,7 @@ namespace CnxTester
         protected Boolean CheckHKCRKeyValue(string key, string name, string value)
         {
             RegistryKey handler;
-            String value1;
+            String currentValue;
             Boolean modified = false;
             handler = Registry.ClassesRoot.OpenSubKey(key, true);
             if (null == handler)
@@ -269,8 +269,8 @@ namespace CnxTester
             }
             else
             {
-                value1 = (String)handler.GetValue(name);
-                if (value1 != value)
+                currentValue = (String)handler.GetValue(name);
+                if (currentValue != value)
                 {
                     modified = true;
                     _worker.ReportProgress(0, new ProgressData("Repairing incorrect value for HKCR\\" + key));
@@ -288,7 +288,7 @@ namespace CnxTester
         protected Boolean CheckHKLMKeyValue(string key, string name, Int32 value)
         {
             RegistryKey handler;
-            Int32 value1;
+            Int32 currentValue;
             Boolean modified = false;
             handler = Registry.LocalMachine.OpenSubKey(key, true);
             if (null == handler)
@@ -300,8 +300,8 @@ namespace CnxTester
             }
             else
             {
-                value1 = (Int32)handler.GetValue(name);
-                if (value1 != value)
+                currentValue = (Int32)handler.GetValue(name);
+                if (currentValue != value)
                 {
                     modified = true;
                     _worker.ReportProgress(0, new ProgressData("Repairing incorrect value for HKLM\\" + key));
