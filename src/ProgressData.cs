@@ -69,35 +69,10 @@ namespace CnxTester
             IE_Done,
             FF_Done,
         }
-        Step _milestone;
-        public ProgressData.Step Milestone
-        {
-            get => _milestone;
-            private set => _milestone = value;
-        }
-        string _message;
-        public string Message
-        {
-            get => _message;
-            private set => _message = value;
-        }
-        TimeSpan _elapsed;
-        public TimeSpan Elapsed
-        {
-            get => _elapsed;
-            private set => _elapsed = value;
-        }
-        Exception _exception;
-        public Exception Exception
-        {
-            get => _exception;
-            private set => _exception = value;
-        }
-        bool _switch;
-        public bool Switch
-        {
-            get => _switch;
-            private set => _switch = value;
-        }
+        public Step Milestone { get; private set; }
+        public string Message { get; private set; }
+        public TimeSpan Elapsed { get; private set; }
+        public Exception Exception { get; private set; }
+        public bool Switch { get; private set; }
     }
 }
