@@ -12,9 +12,9 @@ using static CnxTester.Tests.FormDriver;
 namespace CnxTester.Tests
 {
     /// <summary>
-    /// One test a job, through MainForm on the stand-in machine.
+    /// What the window does, each run through MainForm on the stand-in machine.
     /// </summary>
-    public class JobTests
+    public class MainFormTests
     {
         [Fact]
         public void WindowOpensWithEveryControlInside()
