@@ -221,8 +221,8 @@ namespace CnxTester
         }
 
         /// <summary>
-        /// Only requests cancellation. The tester never reads CancellationPending in the shown
-        /// code, so a running analysis is not stopped by this.
+        /// Only requests cancellation. The tester never reads CancellationPending, so a running
+        /// analysis is not stopped by this.
         /// </summary>
         void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
